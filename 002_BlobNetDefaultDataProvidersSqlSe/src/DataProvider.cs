@@ -196,10 +196,10 @@ namespace BlobNet.DefaultDataProviders.SqlServer2008
             {
                 switch (propertyValueType)
                 {
-                    case PropertyValueType.EnumType:
+                    case PropertyValueType.Enumeration:
                         ret = (TValue)Enum.Parse(typeof(TValue), (string)value);
                         break;
-                    case PropertyValueType.StaticValue:
+                    case PropertyValueType.Value:
                         ret = (TValue)Convert.ChangeType(value, typeof(TValue));
                         break;
                     case PropertyValueType.Entity:
@@ -262,6 +262,30 @@ namespace BlobNet.DefaultDataProviders.SqlServer2008
                     conn.Open();
                     object retobj = cmd.ExecuteScalar();
                     ret = Convert.ToBoolean(retobj);
+                }
+                conn.Close();
+            }
+            return ret;
+        }
+
+        public IEnumerable<string> RetrieveRegisteredProperties(Guid domainId, Guid entityId)
+        {
+            List<string> ret = new List<string>();
+            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            {
+                using (SqlCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = GetBlobDomainObjectName(domainId, "SelectPropertiesBlobStatusTable");
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    AddParameterToCommand(entityId, cmd, "@Id", SqlDbType.UniqueIdentifier, ParameterDirection.Input);
+                    conn.Open();
+                    using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SequentialAccess))
+                    {
+                        while (reader.Read())
+                        {
+                            ret.Add((string)reader[0]);
+                        }
+                    }
                 }
                 conn.Close();
             }

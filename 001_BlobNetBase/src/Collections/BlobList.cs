@@ -91,7 +91,7 @@ namespace BlobNet.Base.Collections
             get
             {
                 IList<TType> returnValue;
-                if (StatusStorageType.UnSpecified == StatusStorage)
+                if (StatusStorageType.None == StatusStorage)
                 {
                     returnValue = null;
                 }
