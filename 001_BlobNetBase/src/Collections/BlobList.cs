@@ -334,14 +334,11 @@ namespace BlobNet.Base.Collections
             InsertRange(Count, collection);
         }
 
-        /// <summary>
-        /// In memory mode the items are appended at the end and index is ignored.
-        /// </summary>
         public void InsertRange(int index, IEnumerable<TType> collection)
         {
             if (StatusStorage == StatusStorageType.Memory)
             {
-                ((List<TType>)CurrentCollection).AddRange(collection);
+                ((List<TType>)CurrentCollection).InsertRange(index, collection);
             }
             else
             {
