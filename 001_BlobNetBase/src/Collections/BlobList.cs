@@ -42,9 +42,7 @@ namespace BlobNet.Base.Collections
 
             if (null != blobDomain && blobDomain.StatusStorage == StatusStorageType.Persistent)
             {
-                IList<TType> persistentList = GetBlobListInstance(collection);
-
-                CurrentCollection = persistentList;
+                CurrentCollection = new List<TType>(collection);
                 StatusStorage = StatusStorageType.Persistent;
             }
             else
@@ -201,10 +199,6 @@ namespace BlobNet.Base.Collections
         }
         
 
-        /// <summary>
-        /// Only a plain memory List is sorted; a persistent list has a closed generic type and so
-        /// never matches the open PersistentListBase&lt;&gt; type, which throws.
-        /// </summary>
         public void Sort()
         {
             //HACK: This prevents from defining an inumerable() extension method for Sort().
@@ -213,9 +207,9 @@ namespace BlobNet.Base.Collections
             {
                 ((List<TType>)CurrentCollection).Sort();
             }
-            else if (CurrentCollectionType == typeof(PersistentListBase<>))
+            else if (typeof(PersistentListBase<TType>).IsAssignableFrom(CurrentCollectionType))
             {
-                ((PersistentListBase<BlobPart>)CurrentCollection).Sort();
+                ((PersistentListBase<TType>)CurrentCollection).Sort();
             }
             else
             {
@@ -342,7 +336,7 @@ namespace BlobNet.Base.Collections
             }
             else
             {
-                ((BlobList<TType>)CurrentCollection).AddRange(collection);
+                ((PersistentListBase<TType>)CurrentCollection).InsertRange(index, collection);
             }
         }
 

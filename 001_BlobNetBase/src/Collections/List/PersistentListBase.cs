@@ -165,11 +165,10 @@ namespace BlobNet.Base.Collections.List
         /// <param name="arrayIndex"></param>
         public void CopyTo(TType[] array, int arrayIndex)
         {
-            // Writes from array index 0 and ignores arrayIndex; the array must hold at least Count
-            // items.
+            // Writes from arrayIndex on; the array must hold at least arrayIndex + Count items.
             for (int i = 0; i < Count; i++)
             {
-                array[i] = this[i];
+                array[arrayIndex + i] = this[i];
             }
         }
 

@@ -9,6 +9,9 @@ namespace BlobNet.Base.Collections.List
     [Serializable]
     internal class ValueTypePersistentList<TType> : PersistentListBase<TType> 
     {
+        /// <summary>for serialization</summary>
+        private ValueTypePersistentList() { }
+
         public ValueTypePersistentList(BlobDomain blobDomain, Guid collectionId)
             : this(blobDomain, collectionId, null)
         {
