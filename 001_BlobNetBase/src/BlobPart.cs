@@ -15,7 +15,7 @@ namespace BlobNet.Base
     /// Root class to inherit from for all domain classes which may need to be dynamically extended.
     /// </summary>
     [Serializable]
-    public abstract class BlobPart : IPersisteable, IAttachable, IDeserializationCallback, ILateInitializable
+    public abstract class BlobPart : IPersisteable, IAttachable, IDeserializationCallback, ILateInitializable, IVariantStatusSource
     {
         /// <summary>
         /// Unique unmutable id associated to this instance.

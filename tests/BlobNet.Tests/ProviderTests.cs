@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 
+using BlobNet.Base.Collections;
 using BlobNet.Base.Enums;
 using BlobNet.DefaultDataProviders.SqlServer2008;
 using Xunit;
@@ -62,6 +63,27 @@ namespace BlobNet.Tests
             Assert.Equal(second.EntityId, again.Item.EntityId);
             Assert.Equal("second", again.Item.Label);
             Assert.Equal(new[] { second.EntityId }, again.GetItems<Item>().Select(x => x.EntityId));
+            domain.ReleaseStatusResources();
+        }
+
+        [Fact]
+        public void DomainFilledInMemoryKeepsEverythingWhenSwitchedToPersistent()
+        {
+            var domain = new ShopDomain(Guid.NewGuid());
+            domain.Name = "shop";
+            domain.Item = new Item(domain) { Label = "held" };
+            domain.Numbers = new BlobList<int>(domain, new[] { 3, 1, 2 });
+            domain.Items = new BlobList<Item>(domain, new[] { new Item(domain) { Label = "x" }, new Item(domain) { Label = "y" } });
+
+            domain.StatusStorage = StatusStorageType.Persistent;
+
+            foreach (var read in new[] { domain, new ShopDomain(domain.EntityId) })
+            {
+                Assert.Equal("shop", read.Name);
+                Assert.Equal("held", read.Item.Label);
+                Assert.Equal(new[] { 3, 1, 2 }, read.Numbers);
+                Assert.Equal(new[] { "x", "y" }, read.Items.Select(x => x.Label));
+            }
             domain.ReleaseStatusResources();
         }
 

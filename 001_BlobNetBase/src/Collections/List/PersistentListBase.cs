@@ -22,6 +22,9 @@ namespace BlobNet.Base.Collections.List
         protected PersistentListBase(BlobDomain blobDomain, Guid collectionId)
             : base(blobDomain, collectionId)
         {
+            // The list keeps its own status where its items are, even while its domain still reads
+            // Memory in the middle of its own switch to Persistent.
+            StatusStorage = StatusStorageType.Persistent;
             // The version is itself a stored status value and starts at 0; enumerators compare
             // against it to detect changes.
             Version = 0;
