@@ -2,6 +2,7 @@ using System;
 
 using BlobNet.Base;
 using BlobNet.Base.Collections;
+using BlobNet.Base.Enums;
 
 namespace BlobNet.Tests
 {
@@ -21,6 +22,13 @@ namespace BlobNet.Tests
         public ShopDomain(Guid entityId)
             : base(entityId)
         {
+        }
+
+        public static ShopDomain NewPersistent()
+        {
+            var domain = new ShopDomain(Guid.NewGuid());
+            domain.StatusStorage = StatusStorageType.Persistent;
+            return domain;
         }
 
         public string Name

@@ -12,17 +12,10 @@ namespace BlobNet.Tests
     /// </summary>
     public class PersistentListTests
     {
-        private static ShopDomain NewPersistentDomain()
-        {
-            var domain = new ShopDomain(Guid.NewGuid());
-            domain.StatusStorage = StatusStorageType.Persistent;
-            return domain;
-        }
-
         [Fact]
         public void ValueListWorksInPersistentStorage()
         {
-            var domain = NewPersistentDomain();
+            var domain = ShopDomain.NewPersistent();
             var list = new BlobList<int>(domain, new[] { 3, 1, 2 });
 
             Assert.Equal(StatusStorageType.Persistent, list.StatusStorage);
@@ -63,7 +56,7 @@ namespace BlobNet.Tests
         [Fact]
         public void PartListWorksInPersistentStorage()
         {
-            var domain = NewPersistentDomain();
+            var domain = ShopDomain.NewPersistent();
             var parts = new BlobList<Item>(domain);
             var loose = new Item(null) { Label = "loose" };
             var a = new Item(domain) { Label = "a" };
@@ -91,7 +84,7 @@ namespace BlobNet.Tests
         [Fact]
         public void AnotherInstanceReadsBothListsBackInOrder()
         {
-            var domain = NewPersistentDomain();
+            var domain = ShopDomain.NewPersistent();
             domain.Numbers = new BlobList<int>(domain, new[] { 3, 1, 2 });
             domain.Items = new BlobList<Item>(domain, new[] { new Item(domain) { Label = "x" }, new Item(domain) { Label = "y" } });
 

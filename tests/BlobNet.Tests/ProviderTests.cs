@@ -16,13 +16,6 @@ namespace BlobNet.Tests
     {
         private readonly DataProvider _provider = new DataProvider();
 
-        private static ShopDomain NewPersistentDomain()
-        {
-            var domain = new ShopDomain(Guid.NewGuid());
-            domain.StatusStorage = StatusStorageType.Persistent;
-            return domain;
-        }
-
         [Fact]
         public void NewDomainGetsItsSchemaUntilReleased()
         {
@@ -39,7 +32,7 @@ namespace BlobNet.Tests
         [Fact]
         public void PersistentValuesAreStoredUpdatedAndReadByAnotherInstance()
         {
-            var domain = NewPersistentDomain();
+            var domain = ShopDomain.NewPersistent();
             var first = new Item(domain) { Label = "first" };
             var second = new Item(domain) { Label = "second" };
 
@@ -90,7 +83,7 @@ namespace BlobNet.Tests
         [Fact]
         public void ReferencedPartCannotMoveToAnotherDomain()
         {
-            var domain = NewPersistentDomain();
+            var domain = ShopDomain.NewPersistent();
             var other = new ShopDomain(Guid.NewGuid());
             var item = new Item(domain);
             domain.Item = item;
