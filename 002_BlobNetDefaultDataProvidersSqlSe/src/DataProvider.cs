@@ -41,7 +41,7 @@ namespace BlobNet.DefaultDataProviders.SqlServer2008
                 {
                     string[] attribs = p.Split('=');
                     if (attribs.Length < 2) continue;
-                    connectionDict.Add(attribs[0].ToLower(), attribs[1]);
+                    connectionDict.Add(attribs[0].Trim().ToLower(), attribs[1].Trim());
                 }
             }
 
@@ -51,7 +51,7 @@ namespace BlobNet.DefaultDataProviders.SqlServer2008
 
             public static string CurrentCatalog
             {
-                get { return connectionDict["initial catalog"]; }
+                get { return connectionDict.ContainsKey("initial catalog") ? connectionDict["initial catalog"] : connectionDict["database"]; }
             }
 
             #endregion
