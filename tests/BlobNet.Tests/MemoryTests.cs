@@ -97,15 +97,18 @@ namespace BlobNet.Tests
             var domain = new ShopDomain(Guid.NewGuid());
             var direct = new Item(domain);
             var listed = new Item(domain);
+            var nested = new Item(domain);
+            listed.Inner = nested;
             domain.Item = direct;
             domain.Items = new BlobList<Item>(domain, new[] { listed });
             domain.Numbers = new BlobList<int>(domain, new[] { 1 });
 
             var items = domain.GetItems<Item>();
 
-            Assert.Equal(2, items.Count);
+            Assert.Equal(3, items.Count);
             Assert.Contains(direct, items);
             Assert.Contains(listed, items);
+            Assert.Contains(nested, items);
         }
     }
 }

@@ -92,5 +92,11 @@ namespace BlobNet.Tests
             get { return GetStatusValue<string>("Label"); }
             set { SetStatusValue("Label", value); }
         }
+
+        public Item Inner
+        {
+            get { return GetStatusValue<Item>("Inner"); }
+            set { SetStatusValue("Inner", value); }
+        }
     }
 }

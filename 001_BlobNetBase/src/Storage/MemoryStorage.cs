@@ -169,14 +169,19 @@ namespace BlobNet.Base.Storage
                                   select x.Value;
             foreach (var item in enumerableBlobs)
             {
-                // An enumerable already typed for TItemType is yielded as it is; other BlobPart
-                // enumerables are searched inside each element's cache.
+                // The elements of an enumerable already typed for TItemType are yielded and searched
+                // too; other BlobPart enumerables are searched inside each element's cache.
                 if (item is IEnumerable<TItemType>)
                 {
                     //hay items del mismo tipo.
                     foreach (var itemInEnumerator in (IEnumerable<TItemType>)item)
                     {
                         yield return itemInEnumerator;
+                        if (itemInEnumerator == null) continue;
+                        foreach (var innerItem in ExploreCache<TItemType>(((MemoryStorage)itemInEnumerator.CurrentStorage).Cache))
+                        {
+                            yield return innerItem;
+                        }
                     }
                 }
                 else
