@@ -30,6 +30,12 @@ namespace BlobNet.Tests
             Assert.Equal("corner shop", domain.Name);
             Assert.Equal(Colour.Blue, domain.Colour);
             Assert.Same(second, domain.Item);
+
+            domain.Name = null;
+            domain.Item = null;
+            Assert.True(domain.Has("Name"));
+            Assert.Null(domain.Name);
+            Assert.Null(domain.Item);
         }
 
         [Fact]

@@ -56,6 +56,12 @@ namespace BlobNet.Tests
             Assert.Equal(second.EntityId, again.Item.EntityId);
             Assert.Equal("second", again.Item.Label);
             Assert.Equal(new[] { second.EntityId }, again.GetItems<Item>().Select(x => x.EntityId));
+
+            domain.Name = null;
+            domain.Item = null;
+            again = new ShopDomain(domain.EntityId);
+            Assert.Null(again.Name);
+            Assert.Null(again.Item);
             domain.ReleaseStatusResources();
         }
 
@@ -64,7 +70,7 @@ namespace BlobNet.Tests
         {
             var domain = new ShopDomain(Guid.NewGuid());
             domain.Name = "shop";
-            domain.Item = new Item(domain) { Label = "held" };
+            domain.Item = new Item(domain) { Label = "held", Inner = null };
             domain.Numbers = new BlobList<int>(domain, new[] { 3, 1, 2 });
             domain.Items = new BlobList<Item>(domain, new[] { new Item(domain) { Label = "x" }, new Item(domain) { Label = "y" } });
 
@@ -74,6 +80,7 @@ namespace BlobNet.Tests
             {
                 Assert.Equal("shop", read.Name);
                 Assert.Equal("held", read.Item.Label);
+                Assert.Null(read.Item.Inner);
                 Assert.Equal(new[] { 3, 1, 2 }, read.Numbers);
                 Assert.Equal(new[] { "x", "y" }, read.Items.Select(x => x.Label));
             }

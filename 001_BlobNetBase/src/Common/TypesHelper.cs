@@ -57,8 +57,8 @@ namespace BlobNet.Base.Common
         /// <returns></returns>
         public static PropertyValueType GetPropertyValueType(object value)
         {
-            // null maps to NotSupported.
-            var valueType = PropertyValueType.NotSupported;
+            // null maps to Value: a plain value with nothing in it, so a property can be cleared.
+            var valueType = PropertyValueType.Value;
 
             if (value != null)
             {

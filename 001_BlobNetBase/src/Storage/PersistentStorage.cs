@@ -77,7 +77,8 @@ namespace BlobNet.Base.Storage
 
         /// <summary>
         /// Values and enumerations come back as stored; an entity property holds only the part's
-        /// id, and a new instance of the requested type is built from that id and this domain.
+        /// id, and a new instance of the requested type is built from that id and this domain; a
+        /// cleared one reads as null.
         /// </summary>
         public override TPropertyType GetStatusValue<TPropertyType>(string propertyName)
         {
@@ -91,7 +92,7 @@ namespace BlobNet.Base.Storage
                     break;
                 case PropertyValueType.Entity:
                     var entityId = DataProvider.RetrievePropertyValue<Guid>(BlobDomain.EntityId, EntityId, propertyName);
-                    returnValue = (TPropertyType)ObjectBuilder.Default.GetNewInstance(typeof(TPropertyType).FullName, BlobDomain, entityId);
+                    returnValue = entityId == Guid.Empty ? default(TPropertyType) : (TPropertyType)ObjectBuilder.Default.GetNewInstance(typeof(TPropertyType).FullName, BlobDomain, entityId);
                     break;
                 case PropertyValueType.NotSupported:
                     throw new NotSupportedException();
@@ -214,18 +215,18 @@ namespace BlobNet.Base.Storage
         }
 
         /// <summary>
-        /// The stored type name comes from value.GetType(), so a null value throws before reaching
-        /// the provider.
+        /// The stored type name comes from value.GetType(); a null value is stored as an object
+        /// with no value.
         /// </summary>
         private void StorePropertyValue(StorageOperationType operationType, string propertyName, object value)
         {
             switch (operationType)
             {
                 case StorageOperationType.Add:
-                    DataProvider.AddPropertyValue(BlobDomain.EntityId, EntityId, propertyName, PropertyValueType.Value, value.GetType().FullName, value);
+                    DataProvider.AddPropertyValue(BlobDomain.EntityId, EntityId, propertyName, PropertyValueType.Value, (value == null ? typeof(object) : value.GetType()).FullName, value);
                     break;
                 case StorageOperationType.Update:
-                    DataProvider.UpdatePropertyValue(BlobDomain.EntityId, EntityId, propertyName, PropertyValueType.Value, value.GetType().FullName, value);
+                    DataProvider.UpdatePropertyValue(BlobDomain.EntityId, EntityId, propertyName, PropertyValueType.Value, (value == null ? typeof(object) : value.GetType()).FullName, value);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
