@@ -261,9 +261,9 @@ namespace BlobNet.Base.Collections
                     case StatusStorageType.Memory:
                         var newCurrentCollection = new List<TType>();
                         var isBlobPart = typeof(BlobPart).IsAssignableFrom(typeof(TType));
-                        if (this.CurrentCollection != null)
+                        if (oldValue != null)
                         {
-                            foreach (var blobType in CurrentCollection)
+                            foreach (var blobType in oldValue)
                             {
                                 if (isBlobPart && blobType != null) ((BlobPart)(object)blobType).StatusStorage = StatusStorageType.Memory;
                                 newCurrentCollection.Add(blobType);
@@ -310,7 +310,7 @@ namespace BlobNet.Base.Collections
         public override void Add(TType item)
         {
             //if the item is a blob then it cannot be attached to another blobDomain.
-            var typeOfItem = item.GetType();
+            var typeOfItem = item?.GetType();
 
             if (typeof(BlobPart).IsAssignableFrom(typeOfItem))
             {
