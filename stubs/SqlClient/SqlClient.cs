@@ -1,10 +1,10 @@
 // Stand-in for SQL Server and its client System.Data.SqlClient, which these machines can't have.
 // It holds only the members that BlobNet's SQL Server 2008 provider calls and hands the SQL on to
 // SQLite: each Initial Catalog (or Database) of the connection string is one SQLite file,
-// <catalog>.db in the working folder. What SQL Server does and SQLite does not, it does itself: it keeps stored
-// procedures in a table of that file and runs them with the command's parameters, drops (MAX)
-// from type lengths, reads <database>.sys.tables from SQLite's own table list, gives INT columns
-// as int, and throws from GetBytes on NULL.
+// <catalog>.db in the working folder. What SQL Server does and SQLite does not, it does itself:
+// it keeps stored procedures in a table of that file and runs them with the command's parameters,
+// drops (MAX) from type lengths, reads <database>.sys.tables from SQLite's own table list, gives
+// INT columns as int, and throws from GetBytes on NULL.
 
 using System.Collections.Generic;
 using System.Data.Common;
