@@ -128,9 +128,7 @@ namespace BlobNet.Base
             }
             else
             {
-                // The double cast through object is needed because the compiler cannot convert
-                // BlobPart to BlobDomain directly here; the check above guarantees it succeeds.
-                AttachToBlobDomain((BlobDomain)(object)this);
+                AttachToBlobDomain((BlobDomain)this);
             }
         }
 
@@ -292,7 +290,7 @@ namespace BlobNet.Base
             {
                 if (Domain == null)
                 {
-                    throw new InvalidOperationException("The object must be attached to a blobDomain prior the execution of this operation. Use AttachToBlobPartShBlobDomain");
+                    throw new InvalidOperationException("The object must be attached to a blobDomain prior the execution of this operation. Use AttachToBlobDomain");
                 }
                 
                 if (!Domain.CanKeepStatusInDb)
