@@ -47,8 +47,7 @@ namespace BlobNet.Base.Collections
             }
             else
             {
-                var whenMemoryCollection = new List<TType>(collection);
-                CurrentCollection = whenMemoryCollection;
+                CurrentCollection = new List<TType>(collection);
                 StatusStorage = StatusStorageType.Memory;
             }
         }
@@ -124,7 +123,7 @@ namespace BlobNet.Base.Collections
 
                 // In persistent mode the list is stored as an entity reference, which requires the
                 // persistent list to be a BlobPart.
-                SetStatusValue("CurrentCollection", (BlobPart)(object)value);
+                SetStatusValue("CurrentCollection", (BlobPart)value);
             }
         }
         #endregion
@@ -140,8 +139,7 @@ namespace BlobNet.Base.Collections
             
             if (StatusStorage == StatusStorageType.Memory)
             {
-                range = new BlobList<TType>(Domain, ((List<TType>)CurrentCollection).GetRange(index, count));
-                return range;
+                return new BlobList<TType>(Domain, ((List<TType>)CurrentCollection).GetRange(index, count));
             }
             
             switch (Behaviour)
@@ -202,18 +200,18 @@ namespace BlobNet.Base.Collections
         public void Sort()
         {
             //HACK: This prevents from defining an inumerable() extension method for Sort().
-            var CurrentCollectionType = CurrentCollection.GetType();
-            if (CurrentCollectionType == typeof(List<TType>))
+            var currentCollectionType = CurrentCollection.GetType();
+            if (currentCollectionType == typeof(List<TType>))
             {
                 ((List<TType>)CurrentCollection).Sort();
             }
-            else if (typeof(PersistentListBase<TType>).IsAssignableFrom(CurrentCollectionType))
+            else if (typeof(PersistentListBase<TType>).IsAssignableFrom(currentCollectionType))
             {
                 ((PersistentListBase<TType>)CurrentCollection).Sort();
             }
             else
             {
-                throw new NotImplementedException($"This method doesn't support the list of type {CurrentCollectionType}");
+                throw new NotImplementedException($"This method doesn't support the list of type {currentCollectionType}");
             }
         }
 
@@ -263,10 +261,10 @@ namespace BlobNet.Base.Collections
                         var isBlobPart = typeof(BlobPart).IsAssignableFrom(typeof(TType));
                         if (oldValue != null)
                         {
-                            foreach (var blobType in oldValue)
+                            foreach (var item in oldValue)
                             {
-                                if (isBlobPart && blobType != null) ((BlobPart)(object)blobType).StatusStorage = StatusStorageType.Memory;
-                                newCurrentCollection.Add(blobType);
+                                if (isBlobPart && item != null) ((BlobPart)(object)item).StatusStorage = StatusStorageType.Memory;
+                                newCurrentCollection.Add(item);
                             }
                         }
 
