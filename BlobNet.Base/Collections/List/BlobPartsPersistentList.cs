@@ -36,8 +36,7 @@ namespace BlobNet.Base.Collections.List
                 }
 
                 var match = DataProvider.RetrieveListItem(Domain.EntityId, EntityId, index);
-                TType union = match != null ? (TType)ObjectBuilder.Default.GetNewInstance(match.FullyQualifiedType, Domain, (Guid)match.Value) : default(TType);
-                return union;
+                return match != null ? (TType)ObjectBuilder.Default.GetNewInstance(match.FullyQualifiedType, Domain, (Guid)match.Value) : default(TType);
             }
             // Replacement is a remove followed by an add at the same index; if the add fails, the
             // slot stays empty. The value must already belong to this domain; an unattached part
@@ -49,15 +48,13 @@ namespace BlobNet.Base.Collections.List
                     throw new ArgumentOutOfRangeException();
                 }
 
-                TupleList newItem = null;
-
                 var domainblobPart = value as BlobPart;
 
                 if (domainblobPart.Domain != Domain)
                 {
                     throw new InvalidOperationException("Cant set an BlobPart from another blobDomain");
                 }
-                newItem = new TupleList(index, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
+                var newItem = new TupleList(index, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
 
                 DataProvider.RemoveEntityFromCollection(Domain.EntityId, EntityId, index);
 
@@ -90,7 +87,6 @@ namespace BlobNet.Base.Collections.List
         public override void Add(TType item)
         {
             var localNextIndex = Count;
-            TupleList newItem = null;
 
             var blobPart = item as BlobPart;
             //si no esta insertado en ningun blobDomain, entonces lo insertamos
@@ -105,7 +101,7 @@ namespace BlobNet.Base.Collections.List
                 throw new InvalidOperationException("Cant set an BlobPart from another blobDomain");
             }
             blobPart.StatusStorage = StatusStorageType.Persistent;
-            newItem = new TupleList(localNextIndex, EntityId, item.GetType().FullName, blobPart.EntityId);
+            var newItem = new TupleList(localNextIndex, EntityId, item.GetType().FullName, blobPart.EntityId);
 
             DataProvider.AddEntityToCollection(Domain.EntityId, EntityId, newItem.Position, newItem.FullyQualifiedType, newItem.Value);
 
@@ -119,11 +115,9 @@ namespace BlobNet.Base.Collections.List
         /// </summary>
         public override bool Contains(TType item)
         {
-            var res = false;
             var domainEntity = item as BlobPart;
             //existe en esta lista?
-            res = DataProvider.RetrieveListItem(Domain.EntityId, EntityId, domainEntity.EntityId) != null;
-            return res;
+            return DataProvider.RetrieveListItem(Domain.EntityId, EntityId, domainEntity.EntityId) != null;
         }
 
         public override int IndexOf(TType item)
@@ -150,14 +144,13 @@ namespace BlobNet.Base.Collections.List
                 throw new ArgumentOutOfRangeException("index");
             }
 
-            TupleList newItem = null;
             var domainblobPart = item as BlobPart;
 
             if (domainblobPart.Domain != Domain)
             {
                 throw new InvalidOperationException("Cant insert an BlobPart from another blobDomain");
             }
-            newItem = new TupleList(index, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
+            var newItem = new TupleList(index, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
 
             DataProvider.AddEntityToCollection(Domain.EntityId, EntityId, index, newItem.FullyQualifiedType, newItem.Value);
 
@@ -182,7 +175,6 @@ namespace BlobNet.Base.Collections.List
             }
 
             var pos = index;
-            TupleList newItem = null;
             foreach (var item in collection)
             {
                 var domainblobPart = item as BlobPart;
@@ -196,7 +188,7 @@ namespace BlobNet.Base.Collections.List
                     throw new InvalidOperationException("Cant insert an BlobPart from another blobDomain");
                 }
                 domainblobPart.StatusStorage = StatusStorageType.Persistent;
-                newItem = new TupleList(pos++, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
+                var newItem = new TupleList(pos++, EntityId, domainblobPart.GetType().FullName, domainblobPart.EntityId);
                 DataProvider.AddEntityToCollection(Domain.EntityId, EntityId, newItem.Position, newItem.FullyQualifiedType, newItem.Value);
             }
             //actualizacion de cambios

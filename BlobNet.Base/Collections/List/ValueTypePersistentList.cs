@@ -35,8 +35,7 @@ namespace BlobNet.Base.Collections.List
             // id and adds nothing itself.
             DataProvider.CopyListRange(Domain.EntityId, EntityId, newCollectionId, index, count);
 
-            var list = new ValueTypePersistentList<TType>(Domain, newCollectionId);
-            return list;
+            return new ValueTypePersistentList<TType>(Domain, newCollectionId);
         }
         
         /// <summary>
@@ -169,9 +168,7 @@ namespace BlobNet.Base.Collections.List
 
                 var item = DataProvider.RetrieveListItem(Domain.EntityId, EntityId, index);
                 // A missing provider item reads as the default value, 0 for int.
-                var retValue = (item != null) ? (TType)item.Value : default(TType);
-
-                return retValue;
+                return (item != null) ? (TType)item.Value : default(TType);
             }
 
             set
