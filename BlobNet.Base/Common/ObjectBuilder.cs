@@ -34,23 +34,21 @@ namespace BlobNet.Base.Common
         public TType GetNewInstance<TType>(params object[] initializationParams)
             where TType : ILateInitializable
         {
-            var type = typeof(TType);
-            var instance = (TType)BuildInstance(type, initializationParams);
-            return instance;
+            return (TType)BuildInstance(typeof(TType), initializationParams);
         }
 
         private static object BuildInstance(Type type, params object[] initializationParams)
         {
             // Non-public binding is what lets hidden constructors be found; only an empty
             // parameter list is accepted.
-            var ctors = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                                            Type.EmptyTypes, null);
+            var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                                           Type.EmptyTypes, null);
 
-            if (ctors == null)
+            if (ctor == null)
                 throw new InvalidOperationException(
                     string.Format("The type {0} must have an empty constructor. It can be private", type.FullName));
 
-            var instance = (ILateInitializable)ctors.Invoke(Type.EmptyTypes);
+            var instance = (ILateInitializable)ctor.Invoke(Type.EmptyTypes);
             // The parameters go to the late initialiser, never to the constructor.
             instance.InitializeObjectStatus(initializationParams);
 
