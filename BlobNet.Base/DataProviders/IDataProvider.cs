@@ -71,7 +71,7 @@ namespace BlobNet.Base.DataProviders
 
 		bool HasPropertyValue(Guid domainId, Guid entityId, string propertyName);
 
-        IEnumerable<string> RetrieveRegisteredProperties(Guid entityId, Guid guid);
+        IEnumerable<string> RetrieveRegisteredProperties(Guid domainId, Guid entityId);
 
 	    bool ExistsBlobDomain(Guid entityId);
 

@@ -118,7 +118,7 @@ namespace BlobNet.Base.Storage
             var properties = currentStorage.GetRegisteredProperties();
             foreach (var propertyName in properties)
             {
-                SetStatusValue(propertyName, ((PersistentStorage)(object)currentStorage).GetStatusValue<object>(propertyName));
+                SetStatusValue(propertyName, ((PersistentStorage)currentStorage).GetStatusValue<object>(propertyName));
             }
         }
 
@@ -188,8 +188,8 @@ namespace BlobNet.Base.Storage
                 {
                     //if the item in the enumerable blob part is an enumerable then it cannot be in general 
                     //instace of the type so we need to run through it.
-                    var x = item as System.Collections.IEnumerable;
-                    foreach (var subItem in x)
+                    var subItems = item as System.Collections.IEnumerable;
+                    foreach (var subItem in subItems)
                     {
                         var currentCache = (MemoryStorage)((BlobPart)subItem).CurrentStorage;
 

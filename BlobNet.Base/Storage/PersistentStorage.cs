@@ -162,8 +162,7 @@ namespace BlobNet.Base.Storage
         public IList<string> GetRegisteredProperties()
         {
             var properties = DataProvider.RetrieveRegisteredProperties(BlobDomain.EntityId, EntityId);
-            var returnProperties = new List<string>(properties);
-            return returnProperties;
+            return new List<string>(properties);
         }
 
         /// <summary>
@@ -176,9 +175,7 @@ namespace BlobNet.Base.Storage
             var items = DataProvider.RetrieveItemsIds<TItemType>(BlobDomain.EntityId);
             foreach (var itemId in items)
             {
-                object newInstance = ObjectBuilder.Default.GetNewInstance(typeof(TItemType).FullName, BlobDomain, itemId);
-                var finalItem = (TItemType)newInstance;
-                returnItems.Add(finalItem);
+                returnItems.Add((TItemType)ObjectBuilder.Default.GetNewInstance(typeof(TItemType).FullName, BlobDomain, itemId));
             }
             return returnItems;
           
